@@ -153,7 +153,7 @@ public partial class App : Application
         {
             // Signed out on another device, or the sign-in simply expired: the sign-in window
             // opens instead of the first Ctrl Ctrl failing.
-            if (ex.Message == "You're signed out. Sign in to keep using EkushAi.") Cloud.Forget();
+            if (ex.Message == Cloud.SignedOutMessage) Cloud.Forget();
             // A connection hiccup before the first Ctrl Ctrl tells the truth at that moment instead.
         }
     }

@@ -212,6 +212,14 @@ internal sealed class CloudClient
 }
 
 /// <summary>
+/// The account has no plan: the server's message, and where to buy one.
+/// </summary>
+internal sealed class PlanException(string message, string buyUrl) : OllamaException(message)
+{
+    public string BuyUrl { get; } = buyUrl;
+}
+
+/// <summary>
 /// Routes an AI request to whichever engine the user has picked. Call sites
 /// don't know or care which one answers.
 /// </summary>

@@ -276,6 +276,9 @@ namespace TelveDor
         }
     }
 
+    /// <summary>A failure whose message is already fit to show the user as it is.</summary>
+    class OllamaException(string message) : Exception(message);
+
     /// <summary>
     /// Prompts for reply mode: paste the message someone sent, optionally add your own
     /// idea (e.g. "10 minutes koraisi"), and get a full reply either way.
