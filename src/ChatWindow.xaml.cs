@@ -244,20 +244,22 @@ public partial class ChatWindow : Window
     // ------------------------------------------------------------- actions
 
     /// <summary>Use (and Ctrl+Enter): hides the panel and pastes the answer into the app, where
-    /// it replaces a selection that is still selected there.</summary>
+    /// it replaces a selection that is still selected there. The panel comes back with the
+    /// answer when the clipboard could not be set.</summary>
     async Task UseAsync()
     {
         if (answer.Length == 0) return;
         string text = answer;
         ClosePanel();
-        await TextInserter.InsertAsync(text, ctx.Window);
+        if (!await TextInserter.InsertAsync(text, ctx.Window)) { Show(); BringForward(); }
     }
 
-    /// <summary>Copy (and Ctrl+Enter in reply mode): the reply goes on the clipboard.</summary>
+    /// <summary>Copy (and Ctrl+Enter in reply mode): the reply goes on the clipboard. The panel
+    /// stays open when the clipboard could not be set.</summary>
     void Copy()
     {
         if (answer.Length == 0) return;
-        ClipboardText.Set(answer);
+        if (!ClipboardText.Set(answer)) return;
         ClosePanel();
     }
 

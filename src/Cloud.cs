@@ -425,7 +425,7 @@ internal static class Cloud
         {
             using var req = new HttpRequestMessage(HttpMethod.Post, Url("api/v1/logout"));
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", cfg.AccountToken);
-            await Http.SendAsync(req);
+            using var resp = await Http.SendAsync(req);
         }
         catch
         {

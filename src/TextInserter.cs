@@ -9,13 +9,14 @@ internal static class TextInserter
 {
     /// <summary>
     /// Puts text on the clipboard, pastes it where the caret is, and puts your
-    /// clipboard back.
+    /// clipboard back. False, with nothing pasted, when the clipboard could not be set.
     /// </summary>
-    public static async Task InsertAsync(string text, IntPtr target)
+    public static async Task<bool> InsertAsync(string text, IntPtr target)
     {
         // Copy of whatever was there, taken before we touch it.
         var saved = Config.Current.RestoreClipboard ? ClipboardSnapshot.Take() : null;
-        ClipboardText.Set(text);
+        // Ctrl+V would paste the old clipboard instead of the text.
+        if (!ClipboardText.Set(text)) return false;
 
         // A paste goes to whatever window is focused right now. If a launcher
         // or another app grabbed focus in the meantime, that window gets the
@@ -31,11 +32,12 @@ internal static class TextInserter
 
         // This is null when RestoreClipboard is off, and the pasted text then stays on the
         // clipboard.
-        if (saved == null) return;
+        if (saved == null) return true;
         // Chrome and friends read the clipboard asynchronously and can be slow
         // to finish, so this has to come after they are done with ours.
         await Task.Delay(800);
         saved.Restore();
+        return true;
     }
 }
 
