@@ -115,7 +115,7 @@ internal sealed class CloudClient
     {
         if (key.Length == 0)
             throw new OllamaException(IsAccount
-                ? "You're signed out. Sign in to keep using SytaFen."
+                ? Cloud.SignedOutMessage
                 : $"No {Name} API key set. Add one in Settings.");
         // Only the account address comes from config. An empty address leaves
         // "/v1/chat/completions", which is not absolute and fails here.
@@ -154,7 +154,7 @@ internal sealed class CloudClient
                     // These codes mean "no plan" — send the user to buy one
                     // rather than a bare error box. Keep the message our server
                     // wrote; it knows their country.
-                    if (code is 401) throw new OllamaException("You're signed out. Sign in to keep using SytaFen.");
+                    if (code is 401) throw new OllamaException(Cloud.SignedOutMessage);
                     // A 402 with code "no_plan" becomes a PlanException carrying the server's
                     // message and buy link, falling back to the dashboard under AccountUrl.
                     if (code is 402 && Cloud.ServerError(msg) is { } e && e.TryGetProperty("code", out var pc)

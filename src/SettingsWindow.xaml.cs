@@ -332,7 +332,7 @@ public partial class SettingsWindow : Window
     async Task LoadBillingAsync()
     {
         try { ShowBilling(await Cloud.BillingAsync()); }
-        catch (Exception ex) when (ex.Message == "You're signed out. Sign in to keep using SytaFen.")
+        catch (Exception ex) when (ex.Message == Cloud.SignedOutMessage)
         { Cloud.Forget(); return; }
         catch (Exception ex)
         {
@@ -554,11 +554,10 @@ public partial class SettingsWindow : Window
             }
             catch (Exception ex)
             {
-                // Signed-out is recognised by this exact message text. It must match the text
-                // Cloud produces. In the cloud build Cloud.Forget handles it and no status is
-                // shown. Otherwise the token is cleared and saved, and the sign-in form comes
-                // back.
-                if (ex.Message == "You're signed out. Sign in to keep using SytaFen.")
+                // Signed-out is recognised by Cloud.SignedOutMessage. In the cloud build Cloud.Forget
+                // handles it and no status is shown. Otherwise the token is cleared and saved, and
+                // the sign-in form comes back.
+                if (ex.Message == Cloud.SignedOutMessage)
                 {
                     if (Config.IsCloudBuild) { Cloud.Forget(); return; }
                     Config.Current.AccountToken = "";
