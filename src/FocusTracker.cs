@@ -35,19 +35,16 @@ internal static class FocusTracker
         // discarded.
         Native.GetWindowRect(fg, out var win);
 
-        RECT caret;
         // The classic Win32 caret is tried first, and UIA is consulted only when it yields nothing
         // inside the window.
         if (Valid(Win32Caret(fg), win) is { } a)
         {
-            caret = a;
-            return new FocusContext(fg, caret, "win32-caret", selection, editable);
+            return new FocusContext(fg, a, "win32-caret", selection, editable);
         }
 
         if (Valid(UiaCaret(out var uiaSrc), win) is { } b)
         {
-            caret = b;
-            return new FocusContext(fg, caret, uiaSrc, selection, editable);
+            return new FocusContext(fg, b, uiaSrc, selection, editable);
         }
 
         // Couldn't find a caret. Show the bubble at the cursor so it always appears.
@@ -55,7 +52,7 @@ internal static class FocusTracker
     }
 
     /// <summary>Selection + editability through UI Automation, bounded.</summary>
-    private static (string? t, bool pn) UiaSelection()
+    private static (string? text, bool editable) UiaSelection()
     {
         // Running on a pool thread is what lets Wait(500) bound the call. After a timeout the task
         // keeps running and its result is ignored.

@@ -160,10 +160,9 @@ namespace TelveDor
                 throw new OllamaException(NotRunning);
             }
             using var doc = JsonDocument.Parse(body);
-            var names = doc.RootElement.GetProperty("models")
+            return doc.RootElement.GetProperty("models")
                 .EnumerateArray().Select(m => m.GetProperty("name").GetString() ?? "").Where(n => n.Length > 0)
                 .OrderBy(n => n).ToList();
-            return names;
         }
 
         /// <summary>Warm the model in the background so it is loaded into memory.

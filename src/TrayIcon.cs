@@ -62,7 +62,7 @@ sealed class TrayIcon : IDisposable
         loginItem = new ToolStripMenuItem("Launch at Login");
         // A failure to change startup is swallowed. Refresh then reads Startup.Enabled again, so
         // the check mark shows the real state.
-        loginItem.Click += (_, _) => { try { Startup.Enabled = !Startup.Enabled; } catch { } ; Refresh(); };
+        loginItem.Click += (_, _) => { try { Startup.Enabled = !Startup.Enabled; } catch { } Refresh(); };
         menu.Items.Add(loginItem);
 
         menu.Items.Add("Show debug log", null, (_, _) => DebugLog.Open());
