@@ -367,10 +367,10 @@ public partial class SettingsWindow : Window
         if (b.Plans.Count > 0)
         {
             panel.Add(Header(b.State == "active" ? "Change plan" : "Upgrade"));
-            var list = new StackPanel();
+            var planList = new StackPanel();
             foreach (var p in b.Plans)
             {
-                if (list.Children.Count > 0) list.Children.Add(Sep());
+                if (planList.Children.Count > 0) planList.Children.Add(Sep());
                 var row = new DockPanel { Style = (Style)FindResource("Row") };
                 var pay = new Button { Content = p.Current ? "Renew…" : "Choose…" };
                 var path = p.Path;
@@ -383,13 +383,13 @@ public partial class SettingsWindow : Window
                                       (p.YearlyDiscount > 0 ? $" · save {p.YearlyDiscount}%" : ""),
                                       11.5, fg: Gray));
                 row.Children.Add(mid);
-                list.Children.Add(row);
+                planList.Children.Add(row);
             }
-            panel.Add(Card(list));
+            panel.Add(Card(planList));
             panel.Add(Footer("Payment opens on the SytaFen website (bKash / Nagad). The plan starts once the payment is confirmed."));
         }
 
-        var ph = new DockPanel();
+        var paymentsHeader = new DockPanel();
         var link = new TextBlock { FontSize = 12, VerticalAlignment = VerticalAlignment.Bottom,
                                    Margin = new Thickness(0, 0, 6, 8) };
         var website = new Hyperlink(new Run("All on the website")) { Foreground = Accent };
@@ -398,9 +398,9 @@ public partial class SettingsWindow : Window
         DockPanel.SetDock(link, Dock.Right);
         // The link is added before the header because the last child of a DockPanel fills the
         // space left. The header takes the remaining width.
-        ph.Children.Add(link);
-        ph.Children.Add(Header("Payments"));
-        panel.Add(ph);
+        paymentsHeader.Children.Add(link);
+        paymentsHeader.Children.Add(Header("Payments"));
+        panel.Add(paymentsHeader);
 
         // With no payments, a placeholder card ends the tab.
         if (b.Payments.Count == 0)
@@ -408,10 +408,10 @@ public partial class SettingsWindow : Window
             panel.Add(Card(Label("No payments yet.", 13, fg: Gray), new Thickness(14, 12, 14, 12)));
             return;
         }
-        var list2 = new StackPanel();
+        var paymentList = new StackPanel();
         foreach (var p in b.Payments)
         {
-            if (list2.Children.Count > 0) list2.Children.Add(Sep());
+            if (paymentList.Children.Count > 0) paymentList.Children.Add(Sep());
             var row = new DockPanel { Margin = new Thickness(0, 9, 0, 9) };
             var right = new StackPanel { HorizontalAlignment = HorizontalAlignment.Right };
             right.Children.Add(new TextBlock { Text = Tk(p.Amount), FontWeight = FontWeights.SemiBold,
@@ -435,9 +435,9 @@ public partial class SettingsWindow : Window
             left.Children.Add(Label($"{p.Date:d MMM yyyy}" +
                 (p.Ends is { } e ? $" · until {e:d MMM yyyy}" : ""), 11.5, fg: Gray));
             row.Children.Add(left);
-            list2.Children.Add(row);
+            paymentList.Children.Add(row);
         }
-        panel.Add(Card(list2));
+        panel.Add(Card(paymentList));
     }
 
     void Tabs_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -87,32 +87,32 @@ static class UpdateChecker
             // .zip from a server that supports one is unpacked as well.
             bool isExe = new Uri(u.url).AbsolutePath
                 .EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
-            var zip = Path.Combine(dir, isExe ? "SytaFen.exe" : "update.zip");
+            var download = Path.Combine(dir, isExe ? "SytaFen.exe" : "update.zip");
             using (var dl = new HttpClient { Timeout = TimeSpan.FromMinutes(10) })
             using (var res = await dl.GetAsync(u.url, HttpCompletionOption.ResponseHeadersRead))
             {
                 res.EnsureSuccessStatusCode();
                 // The file is closed at the end of this block, before it is reopened for hashing.
-                await using var file = File.Create(zip);
+                await using var file = File.Create(download);
                 await res.Content.CopyToAsync(file);
             }
             // Check the download against the server's checksum. TLS already
             // authenticates the server; this checks the bytes.
             string actual = await Task.Run(() =>
             {
-                using var fs = File.OpenRead(zip);
+                using var fs = File.OpenRead(download);
                 return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(fs));
             });
             // Convert.ToHexString yields uppercase hex, so case is ignored when comparing with the
             // server's value.
             if (!actual.Equals(sha256, StringComparison.OrdinalIgnoreCase))
                 return "The download was damaged. Try again later.";
-            var source = zip;
+            var source = download;
             if (!isExe)
             {
                 var unpacked = Path.Combine(dir, "files");
                 await Task.Run(() =>
-                    System.IO.Compression.ZipFile.ExtractToDirectory(zip, unpacked));
+                    System.IO.Compression.ZipFile.ExtractToDirectory(download, unpacked));
                 source = Directory
                     .GetFiles(unpacked, "SytaFen.exe", SearchOption.AllDirectories)
                     .FirstOrDefault();
