@@ -5,7 +5,7 @@ namespace TelveDor;
 /// script"), so the same animation just asks for a different language.</summary>
 internal sealed record OutputLanguage(string Id, string Label, string Prompt)
 {
-    /// <summary>Every output language, plain English first (PRD: English / বাংলা /
+    /// <summary>Every output language, plain English first (English / বাংলা /
     /// हिन्दी Hindi / اردو Urdu / العربية Arabic / Français / Español / Deutsch /
     /// 中文 / 日本語 / Bahasa Melayu).</summary>
     public static readonly OutputLanguage[] All =
